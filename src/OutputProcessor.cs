@@ -93,7 +93,7 @@ namespace SyleTia
 
         private void SetUserDefinedReadOnly(bool isReadOnly)
         {
-            NetHookHelper.TextDocDataSetUserDefinedReadOnlyInfo.Invoke(vsTextBuffer, new object[] { false });
+            NetHookHelper.TextDocDataSetUserDefinedReadOnlyInfo.Invoke(vsTextBuffer, new object[] { isReadOnly });
         }
 
         // EventHandler is executed in foreground thread

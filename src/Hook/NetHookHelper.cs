@@ -4,9 +4,7 @@ namespace SyleTia.Hook
 {
 using EnvDTE;
 using EnvDTE80;
-using IbExtensionComm;
 using HarmonyLib;
-using IbPipes;
 using SyleTia.Utilities;
 using RallebexShared;
 using Microsoft.VisualStudio.Editor;
@@ -22,6 +20,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using StackFrame = System.Diagnostics.StackFrame;
 
 #nullable disable
 
@@ -128,13 +127,21 @@ using System.Threading;
                 throw new Exception(error);
             }
 
-            var connectMethod = AccessTools.Method(typeof(NamedPipeClientStream), name: "Connect", types: new Type[] { typeof(int) });
+            var connectMethod = AccessTools.Method(typeof(NamedPipeClientStream), name: "Connect", parameters: new Type[] { typeof(int) });
             var connectCustomMethod = NetHook.Method(typeof(NetHookHelper), "NamedPipeClientStreamConnect");
             NetHookHelper.harmonyHook.Patch(connectMethod, prefix: new HarmonyMethod(connectCustomMethod));
 
             var getEnvironmentVariableOrig = NetHook.Method(mscorlibAssembly, "System.Environment:GetEnvironmentVariable", new Type[] {typeof(string)});
             var getEnvironmentVariableCustom = NetHook.Method(typeof(NetHookHelper), "GetEnvironmentVariable");
             NetHookHelper.harmonyHook.Patch(getEnvironmentVariableOrig, prefix: new HarmonyMethod(getEnvironmentVariableCustom));
+
+            var buildManagerType = msBuildAssembly.GetType("Microsoft.Build.Execution.BuildManager");
+            NetHookHelper.harmonyHook.Patch(NetHook.Method(buildManagerType, "EndBuild"), postfix: new HarmonyMethod(NetHook.Method(typeof(NetHookHelper), nameof(EndBuildPostfix))));
+            NetHookHelper.harmonyHook.Patch(NetHook.Method(buildManagerType, "HandleNodeShutdown"), prefix: new HarmonyMethod(NetHook.Method(typeof(NetHookHelper), nameof(HandleNodeShutdown))));
+            NetHookHelper.harmonyHook.Patch(NetHook.Method(msBuildAssembly, "Microsoft.Build.BackEnd.BuildRequestConfiguration:Translate"), prefix: new HarmonyMethod(NetHook.Method(typeof(NetHookHelper), nameof(BuildRequestTranslate))));
+            projectPropertyConstructor = AccessTools.Constructor(msBuildAssembly.GetType("Microsoft.Build.Execution.ProjectPropertyInstance"), new[] { typeof(string), typeof(string) });
+            TextDocDataGetBufferAdapterInfo = NetHook.Method(msBuildPlatformAssembly, "Microsoft.VisualStudio.Editor.Implementation.TextDocData:GetBufferAdapter");
+            TextDocDataSetUserDefinedReadOnlyInfo = NetHook.Method(msBuildPlatformAssembly, "Microsoft.VisualStudio.Editor.Implementation.TextDocData:SetUserDefinedReadOnly");
 
             Type traitsType = msBuildAssembly.GetType("Microsoft.Build.Utilities.Traits", throwOnError: false);
             microsoftBuildTraits.DisableNodeReuse = traitsType?.GetField("DisableNodeReuse");

@@ -1,3 +1,4 @@
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using System;
 using System.Collections.Generic;
@@ -108,7 +109,7 @@ namespace SyleTia.Utilities
 			foreach (EnvDTE.OutputWindowPane p in dte.ToolWindows.OutputWindow.OutputWindowPanes)
 			{
 				// Only the build pane and the pane with this fixed GUID are cleared.
-				if (p.Guid == EnvDTE.Constants.vsOutputWindowPaneGuidBuildOutput
+				if (p.Guid.EqualsCaseInsensitive(VSConstants.OutputWindowPaneGuid.BuildOutputPane_string)
 					|| p.Guid == "{2032B126-7C8D-48AD-8026-0E0348004FC0}")
 				{
 					p.Clear();
