@@ -1,0 +1,34 @@
+// Part of the stand-ins: the installation data of the build engine, which the extension reads from
+// the machine registry. It is written into Mono's registry in a folder of the stand-in's own
+// (MONO_REGISTRY_PATH), never into the machine's, and points at the engine's add-in stand-in
+// that the build puts beside this assembly.
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+namespace VisualStudio.StandIn
+{
+    public static class EngineStandIn
+    {
+        /// <summary>
+        /// Keeps the registry in the folder (unless MONO_REGISTRY_PATH already names one) and
+        /// writes the engine's "Builder" values: VsSetup, Folder and a supported VersionText.
+        /// Activation (FirstActivation) is left as the engine's installer would leave it: unset.
+        /// </summary>
+        public static void Install(string registryFolder, string versionText = "10.0.1")
+        {
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registryFolder);
+            Directory.CreateDirectory(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"));
+            SetBuilderValue("VsSetup", 1);
+            SetBuilderValue("Folder", Path.GetDirectoryName(typeof(EngineStandIn).Assembly.Location));
+            SetBuilderValue("VersionText", versionText);
+        }
+
+        public static void SetBuilderValue(string name, object value)
+        {
+            using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).CreateSubKey(@"SOFTWARE\RalleBex\Builder"))
+                key.SetValue(name, value);
+        }
+    }
+}
