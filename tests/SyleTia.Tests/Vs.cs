@@ -50,6 +50,7 @@ namespace SyleTia.Tests
                 Ide.LockedOptions.Clear();
                 Page<GeneralOptionsPage>().ResetSettings();
                 Page<IntegrationModePage>().IsExternalIntegration = false;
+                OptionsProvider.Instance.ResetSuo();
             });
             WaitUntil(() => !BuildManager.IsRallebexing);
             EngineStandIn.SetBuilderValue("VersionText", "10.0.1");

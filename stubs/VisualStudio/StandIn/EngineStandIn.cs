@@ -1,9 +1,10 @@
 // Part of the stand-ins: the installation data of the build engine, which the extension reads from
 // the machine registry. It is written into Mono's registry in a folder of the stand-in's own
 // (MONO_REGISTRY_PATH), never into the machine's, and points at the engine's add-in stand-in
-// that the build puts beside this assembly.
+// that the build puts beside this assembly, with the kernel32 stand-in.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace VisualStudio.StandIn
@@ -17,6 +18,9 @@ namespace VisualStudio.StandIn
         /// </summary>
         public static void Install(string registryFolder, string versionText = "10.0.1")
         {
+            // Loaded once by its path, the kernel32 stand-in is found by its name wherever Mono's
+            // mapping sends an assembly's kernel32 imports.
+            dlopen(Path.Combine(Path.GetDirectoryName(typeof(EngineStandIn).Assembly.Location), "libkernel32-standin.so"), 2 | 0x100);
             if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registryFolder);
             Directory.CreateDirectory(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"));
@@ -24,6 +28,9 @@ namespace VisualStudio.StandIn
             SetBuilderValue("Folder", Path.GetDirectoryName(typeof(EngineStandIn).Assembly.Location));
             SetBuilderValue("VersionText", versionText);
         }
+
+        [DllImport("libdl.so.2")]
+        private static extern IntPtr dlopen(string path, int mode);
 
         public static void SetBuilderValue(string name, object value)
         {
