@@ -17,7 +17,7 @@ namespace SyleTia.Tests
             Assert.NotNull(commandService.FindCommand(new CommandID(MenuCommands.CommandSet, MenuCommands.cmdBuildSolution)));
             Assert.NotNull(OptionsProvider.Instance);
             using (var log = new StreamReader(new FileStream(MenuCommandsPackage.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                Assert.Contains(log.ReadToEnd().Split('\n'), line => line.Contains($"[{System.Diagnostics.Process.GetCurrentProcess().Id}") && line.Contains("InitializeAsync: Extension"));
+                Assert.Contains(log.ReadToEnd().Split('\n'), line => line.Contains($"[{System.Diagnostics.Process.GetCurrentProcess().Id}") && line.Contains(" InitializeAsync: Extension"));
         }
     }
 }
