@@ -29,7 +29,6 @@ namespace SyleTia.Tests
         {
             EngineStandIn.Install(Path.Combine(Folder, "registry"));
             Ide = Ide.Start();
-            Ide.UserRegistryRoot = @"Software\SyleTia\Tests\" + Path.GetFileName(Folder);
             Ide.Report += text => { lock (Reports) Reports.Add(text); };
             Package = Ide.LoadPackage<MenuCommandsPackage>();
         }

@@ -90,7 +90,9 @@ namespace VisualStudio.StandIn
             // SVsUIShell is not offered: BuildManager hands it to the engine's native Init, and Mono
             // aborts (marshal-ilgen.c:2780) building the COM callable wrapper of IVsUIShell.
             services[typeof(SVsOutputWindow).GUID] = Fake.Of<IVsOutputWindow>(("GetPane", GetOutputPane));
-            services[typeof(SLocalRegistry).GUID] = Fake.Of<ILocalRegistry4>(("GetLocalRegistryRootEx", GetLocalRegistryRoot));
+            // Option pages keep their settings in memory: under Mono every interface without a Guid
+            // attribute has the empty GUID, so a sited package answers IComponentChangeService
+            // with its menu command service, and DialogPage fails to load stored settings.
             ServiceProvider.CreateFromSetSite(this);
             // Visual Studio has MSBuild loaded, whose internals the extension hooks.
             RuntimeHelpersLoad(typeof(Microsoft.Build.Execution.BuildManager));
@@ -124,18 +126,6 @@ namespace VisualStudio.StandIn
             initialized.Wait();
             packages.Add(package);
             return package;
-        }
-
-        /// <summary>
-        /// HKCU key under which option pages keep their settings.
-        /// </summary>
-        public string UserRegistryRoot { get; set; } = @"Software\SyleTia\VisualStudioStandIn\17.0";
-
-        private object GetLocalRegistryRoot(object[] args)
-        {
-            args[1] = unchecked((uint)__VsLocalRegistryRootHandle.RegHandle_CurrentUser);
-            args[2] = UserRegistryRoot;
-            return VSConstants.S_OK;
         }
 
         private void Tell(string text) => Report?.Invoke(text);
