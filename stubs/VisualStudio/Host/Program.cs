@@ -43,7 +43,6 @@ namespace SyleTia.Host
                 catch (Exception ex)
                 {
                     Console.WriteLine("  error: " + ex.GetBaseException().Message);
-                    if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) Console.WriteLine(ex);
                 }
             }
 

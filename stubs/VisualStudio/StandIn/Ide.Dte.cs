@@ -34,8 +34,6 @@ namespace VisualStudio.StandIn
         /// </summary>
         public HashSet<string> LockedOptions { get; } = new HashSet<string>();
 
-        public string ActivePane => activePane?.Name;
-
         private sealed class Pane
         {
             public Guid Guid;

@@ -39,7 +39,7 @@ namespace VisualStudio.StandIn
         public bool IsOpenFolder { get; private set; }
         public bool IsBuilding { get; private set; }
         public List<(string Name, string FullName)> Projects { get; } = new List<(string, string)>();
-        public string Configuration { get; private set; } = "Debug|Any CPU";
+        private string Configuration { get; set; } = "Debug|Any CPU";
 
         private object GetSolutionProperty(object[] args)
         {

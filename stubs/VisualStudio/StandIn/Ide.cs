@@ -6,15 +6,11 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using EnvDTE;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Shell;
@@ -95,10 +91,8 @@ namespace VisualStudio.StandIn
             // with its menu command service, and DialogPage fails to load stored settings.
             ServiceProvider.CreateFromSetSite(this);
             // Visual Studio has MSBuild loaded, whose internals the extension hooks.
-            RuntimeHelpersLoad(typeof(Microsoft.Build.Execution.BuildManager));
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Microsoft.Build.Execution.BuildManager).TypeHandle);
         }
-
-        private static void RuntimeHelpersLoad(Type type) => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(type.TypeHandle);
 
         public void Invoke(Action action) => Invoke<object>(() => { action(); return null; });
 
