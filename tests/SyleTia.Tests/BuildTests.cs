@@ -104,6 +104,27 @@ namespace SyleTia.Tests
         }
 
         [Fact]
+        public void AnEngineThatRefusesTheBuildLetsTheUserChooseVisualStudiosBuild()
+        {
+            Handle("Debug.Start");
+            Vs.Run(() =>
+            {
+                Vs.Ide.OpenSolution(Vs.NewSolution());
+                Vs.BuildManager.HandleCommand(MenuCommands.cmdBuildSolution);
+            });
+            foreach (var (answer, cancelUpdate) in new[] { (DialogResult.No, 1), (DialogResult.Yes, 0) })
+            {
+                var boxes = Vs.AnsweringMessageBoxes(() => Vs.Ide.RunCommand("Debug.Start"), answer);
+                Assert.Equal(string.Format(UserStrings.ContinueCommonBuild_1, "A build is already running."), Assert.Single(boxes));
+                Assert.Contains("UpdateSolution_Begin: pfCancelUpdate=" + cancelUpdate, Vs.Reports);
+                Vs.Run(() => Vs.Ide.EndBuild());
+            }
+
+            Assert.Equal(Cores, ConcurrentBuilds);
+            Vs.Run(() => Vs.BuildManager.StopBuild());
+        }
+
+        [Fact]
         public void CancelStopsTheAcceleratedBuild()
         {
             Vs.Run(() => Vs.Ide.OpenSolution(Vs.NewSolution("App")));
