@@ -11,7 +11,6 @@ namespace VisualStudio.StandIn
     public sealed partial class Ide
     {
         private readonly List<ITableDataSource> tableSources = new List<ITableDataSource>();
-        private ITableEntriesSnapshot shownSnapshot;
         private ITableManager backingErrorTable;
 
         /// <summary>
@@ -31,7 +30,6 @@ namespace VisualStudio.StandIn
 
         private object Show(ITableEntriesSnapshot snapshot)
         {
-            shownSnapshot = snapshot;
             ErrorListRows.Clear();
             for (int i = 0; i < snapshot.Count; i++)
             {
