@@ -46,24 +46,38 @@ namespace VisualStudio.StandIn
 
         /// <summary>
         /// Starts a thread with a WinForms message loop and makes it Visual Studio's UI thread.
+        /// Throws what stopped that thread from starting (such as an X display that does not
+        /// answer): the test host's legacy exception policy would let the thread end silently.
         /// </summary>
         public static Ide Start()
         {
             var ide = new Ide();
             var ready = new ManualResetEventSlim();
+            Exception failure = null;
             var thread = new System.Threading.Thread(() =>
             {
-                using (var loopWindow = new Control())
+                try
                 {
-                    loopWindow.CreateControl();
-                    ide.SetUp();
+                    using (var loopWindow = new Control())
+                    {
+                        loopWindow.CreateControl();
+                        ide.SetUp();
+                        ready.Set();
+                        Application.Run();
+                    }
+                }
+                catch (Exception ex) when (!ready.IsSet)
+                {
+                    failure = ex;
                     ready.Set();
-                    Application.Run();
                 }
             }) { IsBackground = true, Name = "Visual Studio UI" };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
+            if (!ready.Wait(TimeSpan.FromMinutes(2)))
+                throw new TimeoutException("The UI thread did not start within two minutes (DISPLAY=" + Environment.GetEnvironmentVariable("DISPLAY") + ").");
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
             return ide;
         }
 
@@ -117,7 +131,8 @@ namespace VisualStudio.StandIn
         {
             var package = Invoke(() => new T());
             IVsTask initialized = Invoke(() => ((IAsyncLoadablePackageInitialize)package).Initialize(this, null, null));
-            initialized.Wait();
+            if (!initialized.WaitEx(120000, 0))
+                throw new TimeoutException("The package's InitializeAsync did not end within two minutes.");
             packages.Add(package);
             return package;
         }
