@@ -77,8 +77,10 @@ namespace SyleTia
             if (enabled != isSet)
             {
                 // Unhooked because Tag is still set while Checked is restored, and ItemCheck would
-                // force that item back to unchecked.
+                // force that item back to unchecked. internalSwitch keeps ItemChecked from taking
+                // the change for a user's toggle and relinking the CMake commands.
                 listView1.ItemCheck -= listView1_ItemCheck;
+                internalSwitch = true;
                 if (enabled)
                 {
                     item.ForeColor = listView1.ForeColor;
@@ -91,6 +93,7 @@ namespace SyleTia
                     item.Checked = false;
                     item.ForeColor = disabledColor;
                 }
+                internalSwitch = false;
                 listView1.ItemCheck += listView1_ItemCheck;
             }
         }
@@ -170,9 +173,14 @@ namespace SyleTia
 
             internalSwitch = true;
             // internalSwitch stays set across the loop, so ItemChecked neither re-syncs nor runs
-            // the CMake links per item.
+            // the CMake links per item. A disabled item is already unchecked on screen, so
+            // clearing it raises no ItemCheck: its stored state is cleared here.
             foreach (ListViewItem item in listView1.Items)
+            {
+                if (item.Tag != null)
+                    item.Tag = checkBox1.Checked;
                 item.Checked = checkBox1.Checked;
+            }
             internalSwitch = false;
         }
 

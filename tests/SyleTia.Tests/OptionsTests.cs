@@ -124,16 +124,18 @@ namespace SyleTia.Tests
                 list.AddCmakeListViewElements();
                 Assert.Equal(6, list.ItemsState.Count());
 
-                // Select all reaches a disabled item; a click does not, nor does clear all, and
-                // the item comes back enabled with the state it kept.
+                // Select all and clear all reach a disabled item; a click does not, and the item
+                // comes back enabled with the state it kept.
                 list.SetCommandEnabled("Build.BatchBuild", false);
                 var selectAll = Descendants<CheckBox>(list).Single();
                 selectAll.Checked = true;
                 Assert.All(list.ItemsState, s => Assert.True(s.IsHandled));
-                Click(list, "Build.BatchBuild");
                 selectAll.Checked = false;
+                Click(list, "Build.BatchBuild");
+                Assert.All(list.ItemsState, s => Assert.False(s.IsHandled));
+                selectAll.Checked = true;
                 list.SetCommandEnabled("Build.BatchBuild", true);
-                Assert.Equal(new[] { "Build.BatchBuild" }, list.ItemsState.Where(s => s.IsHandled).Select(s => s.Command));
+                Assert.True(Descendants<ListView>(list).Single().Items["Build.BatchBuild"].Checked);
                 list.RemoveCmakeListViewElements();
                 Assert.Equal(3, list.ItemsState.Count());
             });
@@ -145,9 +147,12 @@ namespace SyleTia.Tests
                 list.Add(new[] { "Build.BuildSolution", "Build.CleanSolution", "Debug.Start" });
                 list.AddCmakeListViewElements();
                 list.ItemsState = new[] { new CommandState("Build.BuildSolution", true) };
+                // Disabling a command keeps its state and leaves the commands linked to it alone.
+                list.SetCommandEnabled("Build.BuildSolution", false);
                 var linked = States(list.ItemsState);
-                Assert.True(linked["Debug.Start"] && linked["Build.BuildDocument"]);
+                Assert.True(linked["Build.BuildSolution"] && linked["Debug.Start"] && linked["Build.BuildDocument"]);
                 Assert.False(linked["Build.CleanDocument"]);
+                list.SetCommandEnabled("Build.BuildSolution", true);
 
                 Click(list, "Build.BuildDocument");
                 Click(list, "Build.CleanDocument");
