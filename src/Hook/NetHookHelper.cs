@@ -160,9 +160,10 @@ using StackFrame = System.Diagnostics.StackFrame;
         {
             try
             {
-                // Removes only the Harmony patches; the CreateProcess detour is left in place, but
-                // with no builder set it calls the native function.
-                NetHookHelper.harmonyHook.UnpatchAll();
+                // Removes only this extension's Harmony patches, not those of other components;
+                // the CreateProcess detour is left in place, but with no builder set it calls the
+                // native function.
+                NetHookHelper.harmonyHook.UnpatchAll(NetHookHelper.harmonyHook.Id);
             }
             catch
             {

@@ -80,11 +80,21 @@ namespace SyleTia.Tests
                 return info == null ? Enumerable.Empty<string>() : info.Prefixes.Concat(info.Postfixes).Select(p => p.PatchMethod.Name);
             }
 
+            // Another component's patch outlives the extension's own.
+            var other = new Harmony("SyleTia.Tests.Other");
+            other.Patch(patched[0].Method, postfix: new HarmonyMethod(typeof(EngineSideTests).GetMethod(nameof(OtherComponentsHook), BindingFlags.Static | BindingFlags.NonPublic)));
+
             NetHookHelper.InitializeHooks();
             Assert.All(patched, p => Assert.Contains(p.Hook, Hooks(p.Method)));
 
             NetHookHelper.UnInitializeHooks();
-            Assert.All(patched, p => Assert.Empty(Hooks(p.Method)));
+            Assert.All(patched, p => Assert.DoesNotContain(p.Hook, Hooks(p.Method)));
+            Assert.Equal(new[] { nameof(OtherComponentsHook) }, Hooks(patched[0].Method));
+            other.UnpatchAll(other.Id);
+        }
+
+        private static void OtherComponentsHook()
+        {
         }
 
         [Fact]
