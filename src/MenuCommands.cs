@@ -145,6 +145,13 @@ namespace SyleTia {
 				});
 			}
 
+			NetHookHelper.CreateProcessInjectionFailed -= OnCreateProcessInjectionFailed;
+			NetHookHelper.EndBuild -= NetHookHelper_EndBuild;
+			if (buildManager != null) {
+				buildManager.ShowTaskOutputHandler -= BuildManager_ShowTaskOutput;
+				buildManager.BuildCompleteHandler -= BuildManager_BuildComplete;
+			}
+
 			notifyIcon?.Dispose();
 		}
 
@@ -677,10 +684,10 @@ namespace SyleTia {
 				}
 
 				// Only a normal end waits for the build's closing "==========" line; when a cancel
-				// task from UpdateSolution_Cancel exists, no output subscription is made and
-				// outputCompleted stays null, so the else branch below must never run in that
-				// case.
-				if (cancelBuildTask == null) {
+				// task from UpdateSolution_Cancel exists, or the MSBuild end hook has already taken
+				// and stopped the builder, no output subscription is made and outputCompleted stays
+				// null, so the else branch below must never run in that case.
+				if (cancelBuildTask == null && builder != null) {
 					outputCompleted = new TaskCompletionSource<bool>();
 					builder.ConsoleWrite += OnConsoleWrite;
 				}
@@ -699,7 +706,7 @@ namespace SyleTia {
 							cancelBuildDelay = null;
 							// Wait for process stopping completion without throwing on build cancellation
 							await tempCancelBuildTask.JoinAsync(package.DisposalToken);
-						} else {
+						} else if (outputCompleted != null) {
 							await builder.StopAsync();
 							// The end-of-output marker is awaited for at most 5000 ms, so a build
 							// that never prints it delays shutdown by five seconds and then
@@ -708,7 +715,7 @@ namespace SyleTia {
 							Log.MemberName(nameof(UpdateSolution_Done)).Debug("isOutputCompleted: {IsOutputCompleted}", completedTask == outputCompleted.Task);
 						}
 
-						builder.StopConsole();
+						builder?.StopConsole();
 					} catch (Exception ex) {
 						Log.Error(ex, "");
 						await package.JoinableTaskFactory.SwitchToMainThreadAsync(package.DisposalToken);
@@ -717,8 +724,10 @@ namespace SyleTia {
 						// The handler is removed and the builder disposed in every outcome,
 						// including a failed stop, so the builder's process is always released
 						// here.
-						builder.ConsoleWrite -= OnConsoleWrite;
-						builder.Dispose();
+						if (builder != null) {
+							builder.ConsoleWrite -= OnConsoleWrite;
+							builder.Dispose();
+						}
 					}
 				}, JoinableTaskCreationOptions.LongRunning);
 
@@ -755,11 +764,14 @@ namespace SyleTia {
 					cancelBuildDelay = new CancellationTokenSource();
 					// The stop is given 30000 ms; UpdateSolution_Done cancels the delay token,
 					// which ends the wait without a TimeoutException, and then joins this task.
+					// Both are read here, as UpdateSolution_Done clears the fields.
+					var builder = mimBuilder;
+					var cancelBuildDelayToken = cancelBuildDelay.Token;
 					cancelBuildTask = package.JoinableTaskFactory.RunAsync(async () => {
 						await TaskScheduler.Default;
 						try {
-							Task stopTask = mimBuilder.StopAsync();
-							Task completedTask = await Task.WhenAny(stopTask, Task.Delay(30000, cancelBuildDelay.Token));
+							Task stopTask = builder.StopAsync();
+							Task completedTask = await Task.WhenAny(stopTask, Task.Delay(30000, cancelBuildDelayToken));
 							if (completedTask == stopTask)
 								await stopTask;
 							else if (!completedTask.IsCanceled)

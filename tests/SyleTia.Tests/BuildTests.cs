@@ -79,6 +79,21 @@ namespace SyleTia.Tests
         }
 
         [Fact]
+        public void MSBuildsEndHookMayStopTheBuildBeforeTheIdeEndsIt()
+        {
+            Vs.Run(() => Vs.Ide.OpenSolution(Vs.NewSolution("App")));
+            Menu(MenuCommands.cmdBuildSolution);
+            // MSBuild ends its build on a thread of its own, before the IDE's UpdateSolution_Done.
+            var endHook = typeof(Hook.NetHookHelper).GetMethod("EndBuildPostfix", BindingFlags.Static | BindingFlags.NonPublic);
+            System.Threading.Tasks.Task.Run(() => endHook.Invoke(null, null)).Wait();
+            Assert.False(Engine);
+
+            Vs.Run(() => Vs.Ide.EndBuild());
+            Assert.Contains("UpdateSolution_Done: succeeded", Vs.Reports);
+            Assert.Equal(Cores, ConcurrentBuilds);
+        }
+
+        [Fact]
         public void ExternalIntegrationCancelsTheIdeCommandAndHandsItToTheEngine()
         {
             // A solution without projects: Mono cannot hand the engine an IVsSolution.
