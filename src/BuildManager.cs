@@ -229,9 +229,10 @@ namespace SyleTia
                             return;
                         }
                     }
-                    catch (FormatException)
+                    catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
                     {
-                        // Non-numeric version parts end here, and nothing is loaded.
+                        // Non-numeric version parts, or a version without a minor part, end here,
+                        // and nothing is loaded.
                         System.Windows.Forms.MessageBox.Show(UserStrings.VersionWasNotDetected, UserStrings.ExtensionCaption,
                               System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
                         return;
@@ -246,6 +247,12 @@ namespace SyleTia
             }
 
             string baseFolder = IbRegistry.GetStringValue("Builder", "Folder", "");
+            // A library left loaded by an earlier failed attempt is released before it is loaded
+            // again.
+            if (this.pAddinDll != IntPtr.Zero)
+            {
+                NativeMethods.FreeLibrary(this.pAddinDll);
+            }
             this.pAddinDll = NativeMethods.LoadLibrary(baseFolder + "\\BuildAddInVC17.dll");
 
             // Every export must resolve. A missing one throws from GetAddinDelegate, and
