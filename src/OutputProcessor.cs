@@ -25,6 +25,8 @@ namespace SyleTia
     /// 
     internal sealed class OutputProcessor
     {
+        private static ILogger Log => Serilog.Log.ForContext<OutputProcessor>();
+
         /// <summary>
         /// Scrolls the view so the task's first output line is at the top and moves the caret
         /// there. Returns false for a task that was never seen. Throws unless the processor was
@@ -437,8 +439,9 @@ namespace SyleTia
 
                         SetUserDefinedReadOnly(true);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Log.Error(ex, "");
                     }
                 }
             }
@@ -471,6 +474,9 @@ namespace SyleTia
             {
                 using (var newEdit = changedSnapshot.TextBuffer.CreateEdit())
                 {
+                    // An edit is applied once, so every change is added to it first; the task
+                    // positions are then tracked into the edited text.
+                    var changeMarkers = new List<Tuple<IEnumerable<TaskMarker>, ITrackingPoint>>();
                     foreach (var change in e.Changes)
                     {
                         // The console gets the raw text, markers included, before they are
@@ -479,14 +485,18 @@ namespace SyleTia
 
                         IEnumerable<TaskMarker> markers = ProcessUpcomingOutputChange(newEdit, change.NewText, change.NewPosition);
 
-                        ApplyIfChanged(newEdit);
-
-                        PopulateTaskPoints(markers, change.NewPosition);
+                        changeMarkers.Add(Tuple.Create(markers, changedSnapshot.CreateTrackingPoint(change.NewPosition, PointTrackingMode.Negative)));
                     }
+
+                    ApplyIfChanged(newEdit);
+
+                    foreach (var changeMarker in changeMarkers)
+                        PopulateTaskPoints(changeMarker.Item1, changeMarker.Item2.GetPosition(textBuffer.CurrentSnapshot));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(ex, "");
             }
         }
 
@@ -506,12 +516,15 @@ namespace SyleTia
 
             IEnumerable<TaskMarker> speculativeTaskMarkers;
 
+            // Queued text is already deleted from the view; text keeps only the part that stays,
+            // and ready queued text is written after it.
             if (BlockingPredictiveOutput)
             {
                 // While earlier speculative output is unresolved, new text is queued behind it, so
                 // the view keeps build order.
                 pendingLogsBuilder.Append(text);
                 edit.Delete(textPosition, text.Length);
+                text = string.Empty;
             }
             else
             {
@@ -522,12 +535,19 @@ namespace SyleTia
                     // the text waits for the task.
                     pendingLogsBuilder.Append(text.Substring(tm.Index));
                     edit.Delete(textPosition + tm.Index, text.Length - tm.Index);
+                    text = text.Substring(0, tm.Index);
                 }
             }
 
-            List<TaskMarker> markers = WritePendingSpeculativeLogs(edit, textPosition);
+            List<TaskMarker> markers = WritePendingSpeculativeLogs(edit, textPosition + text.Length);
 
             (IEnumerable<TaskMarker> normalTaskMarkers, string deleted) = ProcessXgTaskIdText(text);
+
+            // The ready text follows the shown text, stripped of its markers.
+            foreach (TaskMarker readyMarker in markers)
+            {
+                readyMarker.Index += (deleted ?? text).Length;
+            }
 
             speculativeTaskMarkers = normalTaskMarkers;
             string deletedText = deleted;
