@@ -173,8 +173,8 @@ namespace SyleTia
         private static GeneralOptionsPage GeneralOptions =>
             (GeneralOptionsPage)Instance.menuCommandsPackage.GetDialogPage(typeof(GeneralOptionsPage));
 
-        private const int SolutionOpenPropertyId = -8005;
-        private const int OpenFolderModePropertyId = -8044;
+        private const int SolutionOpenPropertyId = (int)__VSPROPID.VSPROPID_IsSolutionOpen;
+        private const int OpenFolderModePropertyId = (int)__VSPROPID7.VSPROPID_IsInOpenFolderMode;
 
         private readonly MenuCommandsPackage menuCommandsPackage;
         private readonly EnvDTE80.DTE2 dte;
