@@ -307,7 +307,7 @@ namespace SyleTia {
 								Log.BuildStartContext().Debug(dte.Solution.FullName);
 
 							Log.MemberName("OnCommandEventsBeforeExecute")
-								.Information("{CommandName} -> HandleCommand({СmdId:X})", CommandName, cmdId);
+								.Information("{CommandName} -> HandleCommand({CmdId:X})", CommandName, cmdId);
 							// With external integration the IDE command is cancelled and replaced
 							// by the extension's own command id.
 							BuildManagerCommand(cmdId, true);
@@ -397,7 +397,7 @@ namespace SyleTia {
 						}
 					}
 
-					Log.MemberName(nameof(OnMenuCommand)).Information("BuildManagerCommand({СmdId:X})", command.CommandID.ID);
+					Log.MemberName(nameof(OnMenuCommand)).Information("BuildManagerCommand({CmdId:X})", command.CommandID.ID);
 					// The output pane is activated only for build, debug and batch build commands.
 					BuildManagerCommand(command.CommandID.ID, dteBuildCommand != null || command.CommandID.ID == cmdBatchBuild);
 				}
@@ -776,8 +776,6 @@ namespace SyleTia {
 								await stopTask;
 							else if (!completedTask.IsCanceled)
 								throw new TimeoutException();
-
-							stopTask = null;
 						} catch (Exception ex) {
 							Log.MemberName(nameof(UpdateSolution_Cancel)).Error(ex, "");
 							throw;
