@@ -53,7 +53,7 @@ namespace SyleTia
         {
             // Completed tasks are reported through this static event, so output can be inserted
             // after the build text that announced it.
-            GlobalEvents.PredictiveExecutionTaskCompleted += OnPredictivecompleted;
+            GlobalEvents.PredictiveExecutionTaskCompleted += OnPredictiveCompleted;
 
             this.processingFlags = processingFlags;
             if (processingFlags.HasFlag(ProcessingFlags.TrackTasks))
@@ -99,7 +99,7 @@ namespace SyleTia
         }
 
         // EventHandler is executed in foreground thread
-        private void OnPredictivecompleted(object sender, PredictiveExecutionEventArgs e)
+        private void OnPredictiveCompleted(object sender, PredictiveExecutionEventArgs e)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
 
@@ -238,7 +238,7 @@ namespace SyleTia
                         pendingLogsBuilder.Insert(tm.Index, projectIdText);
 
                         readyLength = tm.Index + projectIdText.Length;
-                        predictiveTasksOutputs.TryRemove(tm.TaskId, out PredictiveExecutionEventArgs removed);
+                        predictiveTasksOutputs.TryRemove(tm.TaskId, out _);
                         readyMarkers.Add(tm);
                         previousTaskWasCanceled = taskCanceled;
                         // Output after the failing task is held back, and later build text is
@@ -314,11 +314,11 @@ namespace SyleTia
                 // if the there is 'empty'(except new line) text above the task id tag, remove it too
                 if (previousNewLinePos != index)
                 {
-                    string delme = text.Substring(previousNewLinePos, index - previousNewLinePos);
-                    if (string.IsNullOrWhiteSpace(delme)
-                        || projectIdPrefix.IsMatch(delme))
+                    string textBeforeMarker = text.Substring(previousNewLinePos, index - previousNewLinePos);
+                    if (string.IsNullOrWhiteSpace(textBeforeMarker)
+                        || projectIdPrefix.IsMatch(textBeforeMarker))
                     {
-                        length += delme.Length;
+                        length += textBeforeMarker.Length;
                         index = previousNewLinePos;
                     }
                 }
@@ -329,14 +329,14 @@ namespace SyleTia
 
         /// <summary>
         /// Strips every task marker. Each marker's Index is where that task's output starts in the
-        /// stripped text. deletedText is null when no marker was found, meaning the text is
+        /// stripped text. strippedText is null when no marker was found, meaning the text is
         /// unchanged.
         /// </summary>
         private Tuple<IEnumerable<TaskMarker>, string> ProcessXgTaskIdText(string text)
         {
             List<TaskMarker> markers = new List<TaskMarker>();
 
-            string deletedText = null;
+            string strippedText = null;
             if (text.Contains(xgTaskIdPrefix))
             {
                 TaskMarker xgTaskId;
@@ -350,7 +350,7 @@ namespace SyleTia
                     // The search resumes where the removed marker was, so text that slides into
                     // that spot is still scanned.
                     offset = xgTaskId.Index;
-                    deletedText = text;
+                    strippedText = text;
 
                     // previous TaskMarker is finalized - we know where it ends
                     if (previous != null)
@@ -377,7 +377,7 @@ namespace SyleTia
                     markers.Add(previous);
                 }
             }
-            return Tuple.Create<IEnumerable<TaskMarker>, string>(markers, deletedText);
+            return Tuple.Create<IEnumerable<TaskMarker>, string>(markers, strippedText);
         }
 
         private void PopulateTaskPoints(IEnumerable<TaskMarker> markers, int offset)
@@ -514,8 +514,6 @@ namespace SyleTia
                 return null;
             }
 
-            IEnumerable<TaskMarker> speculativeTaskMarkers;
-
             // Queued text is already deleted from the view; text keeps only the part that stays,
             // and ready queued text is written after it.
             if (BlockingPredictiveOutput)
@@ -541,24 +539,21 @@ namespace SyleTia
 
             List<TaskMarker> markers = WritePendingSpeculativeLogs(edit, textPosition + text.Length);
 
-            (IEnumerable<TaskMarker> normalTaskMarkers, string deleted) = ProcessXgTaskIdText(text);
+            (IEnumerable<TaskMarker> normalTaskMarkers, string strippedText) = ProcessXgTaskIdText(text);
 
             // The ready text follows the shown text, stripped of its markers.
             foreach (TaskMarker readyMarker in markers)
             {
-                readyMarker.Index += (deleted ?? text).Length;
+                readyMarker.Index += (strippedText ?? text).Length;
             }
 
-            speculativeTaskMarkers = normalTaskMarkers;
-            string deletedText = deleted;
-
-            if (deletedText != null)
+            if (strippedText != null)
             {
                 edit.Delete(textPosition, text.Length);
-                edit.Insert(textPosition, deletedText);
+                edit.Insert(textPosition, strippedText);
             }
 
-            markers.AddRange(speculativeTaskMarkers);
+            markers.AddRange(normalTaskMarkers);
 
             return markers;
         }
