@@ -612,7 +612,7 @@ namespace SyleTia {
 							mimBuilder = builder;
 							NetHookHelper.InitializeBuild(this.buildCts.Token, mimBuilder);
 							interceptionState = InterceptionState.Intercepted;
-							VsPropertyOverrideService.Instance.OverridePropeties();
+							VsPropertyOverrideService.Instance.OverrideProperties();
 						} catch (Exception ex) {
 							Log.Error(ex, "");
 							pfCancelUpdate = 1;

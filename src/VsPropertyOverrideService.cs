@@ -47,14 +47,14 @@ namespace SyleTia
         }
 
 
-        public void OverridePropeties()
+        public void OverrideProperties()
         {
-            ThreadHelper.ThrowIfNotOnUIThread("OverridePropeties");
+            ThreadHelper.ThrowIfNotOnUIThread("OverrideProperties");
             foreach (var overrideProperty in overrideProperties)
             {
                 // Already overridden properties are skipped so OrigVal keeps the user's value and
                 // is not replaced by our own override on a repeated call.
-                if (overrideProperty.Overriden)
+                if (overrideProperty.Overridden)
                 {
                     continue;
                 }
@@ -66,7 +66,7 @@ namespace SyleTia
                     prop.Value = overrideProperty.OverrideVal;
                     // The flag is set only after the write succeeds. A failed property stays
                     // unmarked and is tried again on the next call.
-                    overrideProperty.Overriden = true;
+                    overrideProperty.Overridden = true;
                 } catch
                 {
                     // ignored
@@ -92,7 +92,7 @@ namespace SyleTia
             ThreadHelper.ThrowIfNotOnUIThread("RevertProperties");
             foreach (var prop in affectedProperties)
             {
-                if (!prop.Overriden)
+                if (!prop.Overridden)
                 {
                     continue;
                 }
@@ -102,7 +102,7 @@ namespace SyleTia
                     dte.Properties[prop.Category, prop.Page].Item(prop.Name).Value = prop.OrigVal;
                     // The flag is cleared only after the restore succeeds, so a failed restore is
                     // retried by the next revert.
-                    prop.Overriden = false;
+                    prop.Overridden = false;
                 } catch
                 {
                     // ignored
@@ -134,7 +134,7 @@ namespace SyleTia
                 RevertType = revertType;
             }
 
-            public bool Overriden { get; set; }
+            public bool Overridden { get; set; }
             public object OrigVal { get; set; }
             public object OverrideVal => getFunc();
             public string Category { get; private set; }

@@ -72,11 +72,11 @@ namespace SyleTia.Tests
             Vs.Run(() =>
             {
                 Vs.Ide.LockedOptions.Add(ConcurrentBuilds);
-                VsPropertyOverrideService.Instance.OverridePropeties();
+                VsPropertyOverrideService.Instance.OverrideProperties();
                 Assert.Equal(original, Vs.Ide.Options[ConcurrentBuilds]);
 
                 Vs.Ide.LockedOptions.Clear();
-                VsPropertyOverrideService.Instance.OverridePropeties();
+                VsPropertyOverrideService.Instance.OverrideProperties();
                 Assert.NotEqual(original, Vs.Ide.Options[ConcurrentBuilds]);
 
                 // The IDE's own build start restores it too.
