@@ -215,13 +215,13 @@ namespace SyleTia
             var IBVersion = IbRegistry.GetStringValue("Builder", "VersionText", "");
             if (IBVersion != "")
             {
-                var splited = IBVersion.Split(' ')[0].Split('.');
-                if (splited.Length != 0)
+                var versionParts = IBVersion.Split(' ')[0].Split('.');
+                if (versionParts.Length != 0)
                 {
                     try
                     {
-                        var major = int.Parse(splited[0]);
-                        var minor = int.Parse(splited[1]);
+                        var major = int.Parse(versionParts[0]);
+                        var minor = int.Parse(versionParts[1]);
                         if (major < IbMinimalMajorVersion || (major == IbMinimalMajorVersion && minor < IbMinimalMinorVersion))
                         {
                             System.Windows.Forms.MessageBox.Show(UserStrings.IncompatibleVersionFor2022, UserStrings.ExtensionCaption,
@@ -281,7 +281,6 @@ namespace SyleTia
                 string installDir = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\VisualStudio\" + version, "InstallDir", "");
                 string vCProductDir = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\VisualStudio\" + version + @"\Setup\VC", "ProductDir", "");
                 string vSProductDir = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\VisualStudio\" + version + @"\Setup\VS", "ProductDir", "");
-                string msBuildFolder = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\MSBuild\ToolsVersions\" + version, "MSBuildToolsPath", "");
                 
                 setFolders(installDir, vCProductDir, vSProductDir, version);
                 // Callbacks are bound after SetFolders, using the stored delegate instances.
