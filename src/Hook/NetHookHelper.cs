@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace SyleTia.Hook
 {
 using EnvDTE;
@@ -21,8 +19,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using StackFrame = System.Diagnostics.StackFrame;
-
-#nullable disable
 
     internal static class NetHookHelper
     {
@@ -109,8 +105,7 @@ using StackFrame = System.Diagnostics.StackFrame;
                 return;
             }
             var msBuildAssembly = NetHook.GetAssembly("Microsoft.Build");
-            var msBuildPlatformAssembly = NetHook.GetAssembly("Microsoft.VisualStudio.Editor.Implementation");
-            var msBuildFrameworkAssembly = NetHook.GetAssembly("Microsoft.Build.Framework");
+            var editorImplementationAssembly = NetHook.GetAssembly("Microsoft.VisualStudio.Editor.Implementation");
             var mscorlibAssembly = NetHook.GetAssembly("mscorlib");
 
             var createProcessOrigMethod = NetHook.Method(msBuildAssembly, "Microsoft.Build.BackEnd.NativeMethods:CreateProcess");
@@ -140,8 +135,8 @@ using StackFrame = System.Diagnostics.StackFrame;
             NetHookHelper.harmonyHook.Patch(NetHook.Method(buildManagerType, "HandleNodeShutdown"), prefix: new HarmonyMethod(NetHook.Method(typeof(NetHookHelper), nameof(HandleNodeShutdown))));
             NetHookHelper.harmonyHook.Patch(NetHook.Method(msBuildAssembly, "Microsoft.Build.BackEnd.BuildRequestConfiguration:Translate"), prefix: new HarmonyMethod(NetHook.Method(typeof(NetHookHelper), nameof(BuildRequestTranslate))));
             projectPropertyConstructor = AccessTools.Constructor(msBuildAssembly.GetType("Microsoft.Build.Execution.ProjectPropertyInstance"), new[] { typeof(string), typeof(string) });
-            TextDocDataGetBufferAdapterInfo = NetHook.Method(msBuildPlatformAssembly, "Microsoft.VisualStudio.Editor.Implementation.TextDocData:GetBufferAdapter");
-            TextDocDataSetUserDefinedReadOnlyInfo = NetHook.Method(msBuildPlatformAssembly, "Microsoft.VisualStudio.Editor.Implementation.TextDocData:SetUserDefinedReadOnly");
+            TextDocDataGetBufferAdapterInfo = NetHook.Method(editorImplementationAssembly, "Microsoft.VisualStudio.Editor.Implementation.TextDocData:GetBufferAdapter");
+            TextDocDataSetUserDefinedReadOnlyInfo = NetHook.Method(editorImplementationAssembly, "Microsoft.VisualStudio.Editor.Implementation.TextDocData:SetUserDefinedReadOnly");
 
             Type traitsType = msBuildAssembly.GetType("Microsoft.Build.Utilities.Traits", throwOnError: false);
             microsoftBuildTraits.DisableNodeReuse = traitsType?.GetField("DisableNodeReuse");
@@ -317,8 +312,7 @@ using StackFrame = System.Diagnostics.StackFrame;
                 return false;
             }
 
-            var ret = NativeMethods.CreateProcess(lpApplicationName, lpCommandLine, ref lpProcessAttributes, ref lpThreadAttributes, bInheritHandles, dwCreationFlags, lpEnvironment, lpCurrentDirectory, ref lpStartupInfo, out lpProcessInformation);
-            return ret;
+            return NativeMethods.CreateProcess(lpApplicationName, lpCommandLine, ref lpProcessAttributes, ref lpThreadAttributes, bInheritHandles, dwCreationFlags, lpEnvironment, lpCurrentDirectory, ref lpStartupInfo, out lpProcessInformation);
         }
 
         private static void BuildRequestTranslate(object ____project, string ____projectFullPath)
