@@ -685,8 +685,8 @@ namespace SyleTia {
 
 				// Only a normal end waits for the build's closing "==========" line; when a cancel
 				// task from UpdateSolution_Cancel exists, or the MSBuild end hook has already taken
-				// and stopped the builder, no output subscription is made and outputCompleted stays
-				// null, so the else branch below must never run in that case.
+				// and stopped the builder, no output subscription is made, outputCompleted stays null
+				// and the branch below that waits for it is skipped.
 				if (cancelBuildTask == null && builder != null) {
 					outputCompleted = new TaskCompletionSource<bool>();
 					builder.ConsoleWrite += OnConsoleWrite;
